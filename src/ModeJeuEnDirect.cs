@@ -44,7 +44,7 @@ internal class ModeJeuEnDirect
                     d.TryAdd(Path.GetFileNameWithoutExtension(f), j);
             }
             return d;
-        }).ContinueWith(t => { if (t.IsCompletedSuccessfully) exes = t.Result; },
+        }).ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) exes = t.Result; },
             TaskScheduler.FromCurrentSynchronizationContext());
     }
 

@@ -2,8 +2,6 @@ using Microsoft.Win32;
 
 namespace BoostFacile;
 
-public enum Categorie { Systeme, Reseau, Gaming }
-
 public class Optimisation
 {
     public required string Id { get; init; }
