@@ -1,0 +1,74 @@
+namespace BoostFacile;
+
+/// <summary>
+/// Une ligne en carte : le titre, ses badges, la description dessous et, à droite, un contrôle
+/// (interrupteur, bouton ou groupe de commandes) centré verticalement.
+/// </summary>
+internal class Ligne : Panel, IAjustable
+{
+    private readonly Label titre;
+    private readonly Label description;
+    private readonly Control? droite;
+    private readonly List<Label> badges = new();
+
+    public Ligne(string titre, string description, Control? droite = null, params (string, Color)[] badges)
+    {
+        BackColor = Theme.Carte;
+        Margin = new Padding(0, 0, 0, Theme.S(8));
+        this.titre = new Label { Text = titre, Font = Theme.Police(10.5f, FontStyle.Bold), ForeColor = Theme.Texte };
+        this.description = new Label { Text = description, ForeColor = Theme.TexteDoux };
+        Controls.Add(this.titre);
+        Controls.Add(this.description);
+        foreach ((string texte, Color couleur) in badges)
+        {
+            Label badge = new Label
+            {
+                Text = texte,
+                Font = Theme.Police(7.5f, FontStyle.Bold),
+                ForeColor = couleur,
+                BackColor = Theme.CarteSurvol,
+                AutoSize = true,
+                Padding = new Padding(Theme.S(4), Theme.S(2), Theme.S(4), Theme.S(2)),
+            };
+            this.badges.Add(badge);
+            Controls.Add(badge);
+        }
+        this.droite = droite;
+        if (droite != null)
+        {
+            Controls.Add(droite);
+        }
+    }
+
+    public void Ajuster(int largeur)
+    {
+        int marge = Theme.S(16);
+        Size tailleDroite = droite == null ? Size.Empty
+            : droite.AutoSize ? droite.GetPreferredSize(Size.Empty) : droite.Size;
+        int texte = Math.Max(Theme.S(80), largeur - 2 * marge - (droite == null ? 0 : tailleDroite.Width + marge));
+
+        // The badges follow the title on its first line; a title too long for what is left wraps.
+        int largeurBadges = badges.Sum(b => b.Width + Theme.S(6));
+        int largeurTitre = Math.Min(TextRenderer.MeasureText(titre.Text, titre.Font).Width,
+            Math.Max(Theme.S(40), texte - largeurBadges));
+        titre.SetBounds(marge, marge, largeurTitre, Hauteur(titre, largeurTitre));
+        int x = titre.Right + Theme.S(6);
+        foreach (Label b in badges)
+        {
+            b.Location = new Point(x, titre.Top + (Hauteur(titre, int.MaxValue) - b.Height) / 2);
+            x += b.Width + Theme.S(6);
+        }
+        description.SetBounds(marge, titre.Bottom + Theme.S(4), texte, Hauteur(description, texte));
+
+        int hauteur = Math.Max(description.Bottom + marge, tailleDroite.Height + 2 * marge);
+        Size = new Size(largeur, hauteur);
+        if (droite != null)
+        {
+            droite.SetBounds(largeur - marge - tailleDroite.Width, (hauteur - tailleDroite.Height) / 2,
+                tailleDroite.Width, tailleDroite.Height);
+        }
+    }
+
+    private static int Hauteur(Label l, int largeur) => l.Text == "" ? 0
+        : TextRenderer.MeasureText(l.Text, l.Font, new Size(largeur, 0), TextFormatFlags.WordBreak).Height;
+}
