@@ -201,7 +201,7 @@ internal static class Outils
             {
                 try
                 {
-                    var r = ping.Send(adresse, 1500);
+                    var r = ping.Send(Environment.GetEnvironmentVariable("BOOSTFACILE_PING") ?? adresse, 1500);
                     if (r.Status == IPStatus.Success) temps.Add(r.RoundtripTime);
                     else perdus++;
                 }
