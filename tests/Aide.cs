@@ -1,0 +1,110 @@
+using System.Reflection;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BoostFacile.Tests;
+
+/// <summary>
+/// Base of every test: an empty registry, no data file and no stand-in state; the windows that a
+/// test opens are closed after it. Message boxes and file dialogs are answered by Repondre.
+/// </summary>
+public abstract class Propre : IDisposable
+{
+    protected static readonly string Home = Environment.GetEnvironmentVariable("HOME")!;
+    protected readonly List<string> Messages = new();
+    private readonly List<FenetrePrincipale> fenetres = new();
+    private readonly System.Windows.Forms.Timer dialogues = new() { Interval = 50 };
+
+    protected Propre()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        foreach (RegistryKey ruche in new[] { Registry.CurrentUser, Registry.LocalMachine })
+            foreach (string sous in ruche.GetSubKeyNames()) ruche.DeleteSubKeyTree(sous);
+        foreach (string d in new[] { ".local/share/BoostFacile", ".windows" })
+            if (Directory.Exists(Path.Combine(Home, d))) Directory.Delete(Path.Combine(Home, d), true);
+    }
+
+    public void Dispose()
+    {
+        dialogues.Dispose();
+        foreach (FenetrePrincipale f in fenetres)
+        {
+            Appeler(f, "OnFormClosing", new FormClosingEventArgs(CloseReason.ApplicationExitCall, false));
+            f.Dispose();
+        }
+    }
+
+    protected FenetrePrincipale Fenetre(bool cache = false)
+    {
+        FenetrePrincipale f = new(cache);
+        fenetres.Add(f);
+        return f;
+    }
+
+    /// <summary>The page shown in the window's content panel.</summary>
+    protected static Control Page(FenetrePrincipale f) => Champ<Panel>(f, "contenu").Controls[0];
+
+    /// <summary>
+    /// Answers the dialogs to come, in order: a message box by the text of a button ("Yes", "OK"),
+    /// a file dialog by a path. The text of each message box goes to Messages.
+    /// </summary>
+    protected void Repondre(params string[] reponses)
+    {
+        Queue<string> file = new(reponses);
+        dialogues.Tick += (_, _) =>
+        {
+            Form? d = Application.OpenForms.Cast<Form>().LastOrDefault(f => f is not FenetrePrincipale && f.Visible);
+            if (d == null || file.Count == 0) return;
+            string reponse = file.Dequeue();
+            if (d.GetType().Name == "DialogForm")
+            {
+                object dialogue = Champ<object>(d, "owner");
+                Champ<ComboBox>(dialogue, "fileNameComboBox").Text = reponse;
+                Champ<Button>(dialogue, "openSaveButton").PerformClick();
+                return;
+            }
+            Messages.Add(Champ<string>(d, "msgbox_text"));
+            Tous<Button>(d).First(b => b.Text == reponse).PerformClick();
+        };
+        dialogues.Start();
+    }
+
+    /// <summary>Runs the message loop until fini holds, for at most ten seconds.</summary>
+    protected static void Pomper(Func<bool> fini)
+    {
+        DateTime limite = DateTime.Now.AddSeconds(10);
+        while (!fini() && DateTime.Now < limite)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Assert.True(fini());
+    }
+
+    protected static object? Appeler(object o, string nom, params object[] args)
+    {
+        Type t = o as Type ?? o.GetType();
+        MethodInfo m = t.GetMethod(nom, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!;
+        try { return m.Invoke(o is Type ? null : o, args); }
+        catch (TargetInvocationException e) { throw e.InnerException!; }
+    }
+
+    protected static T Champ<T>(object o, string nom)
+    {
+        for (Type? t = o.GetType(); t != null; t = t.BaseType)
+            if (t.GetField(nom, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) is { } f)
+                return (T)f.GetValue(o)!;
+        throw new MissingFieldException(nom);
+    }
+
+    protected static IEnumerable<T> Tous<T>(Control c) =>
+        c.Controls.Cast<Control>().SelectMany(e => (e is T t ? new[] { t } : []).Concat(Tous<T>(e)));
+
+    /// <summary>Every text on a page, in order, to look for what it shows.</summary>
+    protected static string Textes(Control c) => string.Join("\n", Tous<Control>(c).Select(e => e.Text));
+
+    /// <summary>A click on a switch, as the user makes it.</summary>
+    internal static void Cliquer(Interrupteur i) => Appeler(i, "OnClick", EventArgs.Empty);
+}
