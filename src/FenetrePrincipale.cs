@@ -42,8 +42,9 @@ public class FenetrePrincipale : Form
     {
         demarrageCache = cache;
         // The scale must be known before any Theme.S call below. Automatic scaling is turned off
-        // because every size is scaled by hand.
-        using (Graphics g = CreateGraphics()) { Theme.Echelle = g.DpiX / 96f; }
+        // because every size is scaled by hand. The screen's DPI is read without creating the
+        // window's handle, which SetVisibleCore needs still absent for a hidden start.
+        using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) { Theme.Echelle = g.DpiX / 96f; }
         icone = new Icon(typeof(FenetrePrincipale).Assembly.GetManifestResourceStream("logo.ico")!);
 
         Text = NomProgramme;
