@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
@@ -16,14 +17,19 @@ public abstract class Propre : IDisposable
     protected readonly List<string> Messages = new();
     private readonly List<FenetrePrincipale> fenetres = new();
     private readonly System.Windows.Forms.Timer dialogues = new() { Interval = 50 };
+    private readonly Queue<string> reponses = new();
 
     protected Propre()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         foreach (RegistryKey ruche in new[] { Registry.CurrentUser, Registry.LocalMachine })
             foreach (string sous in ruche.GetSubKeyNames()) ruche.DeleteSubKeyTree(sous);
-        foreach (string d in new[] { ".local/share/BoostFacile", ".windows" })
+        foreach (string d in new[] { ".local/share/BoostFacile", ".windows", "essai" })
             if (Directory.Exists(Path.Combine(Home, d))) Directory.Delete(Path.Combine(Home, d), true);
+        // Mono's file dialog opens on the desktop folder when it has no other.
+        Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
+        dialogues.Tick += (_, _) => RepondreAuDialogue();
+        dialogues.Start();
     }
 
     public void Dispose()
@@ -40,7 +46,28 @@ public abstract class Propre : IDisposable
     {
         FenetrePrincipale f = new(cache);
         fenetres.Add(f);
+        f.Show();
         return f;
+    }
+
+    /// <summary>A new folder under HOME, made with its parents.</summary>
+    protected static string Dossier(params string[] chemin) =>
+        Directory.CreateDirectory(Path.Combine(new[] { Home, "essai" }.Concat(chemin).ToArray())).FullName;
+
+    /// <summary>A file of this many bytes, its folder made; a copy of a native program if modele is given.</summary>
+    protected static string Fichier(string chemin, int octets, string? modele = null)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(chemin)!);
+        if (modele == null) File.WriteAllBytes(chemin, new byte[octets]);
+        else Process.Start("cp", $"\"{modele}\" \"{chemin}\"")!.WaitForExit();
+        return chemin;
+    }
+
+    /// <summary>Shows a page as its sidebar button does, and returns it.</summary>
+    protected static Control Afficher(FenetrePrincipale f, string page)
+    {
+        Appeler(f, "Afficher", page);
+        return Page(f);
     }
 
     /// <summary>The page shown in the window's content panel.</summary>
@@ -48,27 +75,32 @@ public abstract class Propre : IDisposable
 
     /// <summary>
     /// Answers the dialogs to come, in order: a message box by the text of a button ("Yes", "OK"),
-    /// a file dialog by a path. The text of each message box goes to Messages.
+    /// a file dialog by a path. The text of each message box goes to Messages. A dialog with no
+    /// answer left is closed, so that a test fails instead of waiting for ever.
     /// </summary>
     protected void Repondre(params string[] reponses)
     {
-        Queue<string> file = new(reponses);
-        dialogues.Tick += (_, _) =>
+        foreach (string r in reponses) this.reponses.Enqueue(r);
+    }
+
+    private void RepondreAuDialogue()
+    {
+        Form? d = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+        if (d == null) return;
+        string? reponse = reponses.Count > 0 ? reponses.Dequeue() : null;
+        if (d.GetType().Name != "DialogForm") Messages.Add(Champ<string>(d, "msgbox_text"));
+        // The answer is given once this tick is over, so that a dialog it opens is answered too.
+        d.BeginInvoke(new Action(() =>
         {
-            Form? d = Application.OpenForms.Cast<Form>().LastOrDefault(f => f is not FenetrePrincipale && f.Visible);
-            if (d == null || file.Count == 0) return;
-            string reponse = file.Dequeue();
-            if (d.GetType().Name == "DialogForm")
+            if (reponse == null) d.Close();
+            else if (d.GetType().Name != "DialogForm") Tous<Button>(d).First(b => b.Text == reponse).PerformClick();
+            else
             {
                 object dialogue = Champ<object>(d, "owner");
                 Champ<ComboBox>(dialogue, "fileNameComboBox").Text = reponse;
                 Champ<Button>(dialogue, "openSaveButton").PerformClick();
-                return;
             }
-            Messages.Add(Champ<string>(d, "msgbox_text"));
-            Tous<Button>(d).First(b => b.Text == reponse).PerformClick();
-        };
-        dialogues.Start();
+        }));
     }
 
     /// <summary>Runs the message loop until fini holds, for at most ten seconds.</summary>
@@ -104,6 +136,11 @@ public abstract class Propre : IDisposable
 
     /// <summary>Every text on a page, in order, to look for what it shows.</summary>
     protected static string Textes(Control c) => string.Join("\n", Tous<Control>(c).Select(e => e.Text));
+
+    /// <summary>The card row whose texts hold this one.</summary>
+    internal static Ligne Ligne(Control page, string texte) => Tous<Ligne>(page).First(l => Textes(l).Contains(texte));
+
+    internal static Bouton Bouton(Control c, string texte) => Tous<Bouton>(c).First(b => b.Text == texte);
 
     /// <summary>A click on a switch, as the user makes it.</summary>
     internal static void Cliquer(Interrupteur i) => Appeler(i, "OnClick", EventArgs.Empty);
