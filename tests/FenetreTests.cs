@@ -77,6 +77,14 @@ public class FenetreTests : Propre
         Assert.Matches(@"Mémoire utilisée : \d+ %", page);
         foreach (string info in new[] { "\nProcesseur d'essai\n", "\nCarte d'essai\n", " Go\n", "Windows 11 Pro (23H2)" })
             Assert.Contains(info, page);
+
+        // Narrowed, the page hands its usable width to every row, the home card included.
+        f.Width = f.MinimumSize.Width;
+        Control liste = Page(f);
+        foreach (Control c in liste.Controls)
+            Assert.Equal(liste.Width - liste.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - c.Margin.Horizontal, c.Width);
+        Jauge score = Champ<Jauge>(f, "jaugeScore");
+        Assert.Equal(score.Parent.Width - Theme.S(22), score.Right);
     }
 
     [Fact]
