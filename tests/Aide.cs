@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
@@ -59,7 +58,7 @@ public abstract class Propre : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(chemin)!);
         if (modele == null) File.WriteAllBytes(chemin, new byte[octets]);
-        else Process.Start("cp", $"\"{modele}\" \"{chemin}\"")!.WaitForExit();
+        else File.Copy(modele, chemin);
         return chemin;
     }
 
