@@ -6,8 +6,8 @@ namespace BoostFacile;
 /// </summary>
 internal class Ligne : Panel, IAjustable
 {
-    private readonly Label titre;
-    private readonly Label description;
+    private readonly Paragraphe titre;
+    private readonly Paragraphe description;
     private readonly Control? droite;
     private readonly List<Label> badges = new();
 
@@ -15,8 +15,8 @@ internal class Ligne : Panel, IAjustable
     {
         BackColor = Theme.Carte;
         Margin = new Padding(0, 0, 0, Theme.S(8));
-        this.titre = new Label { Text = titre, Font = Theme.Police(10.5f, FontStyle.Bold), ForeColor = Theme.Texte };
-        this.description = new Label { Text = description, ForeColor = Theme.TexteDoux };
+        this.titre = new Paragraphe(titre, Theme.Texte) { Font = Theme.Police(10.5f, FontStyle.Bold) };
+        this.description = new Paragraphe(description);
         Controls.Add(this.titre);
         Controls.Add(this.description);
         foreach ((string texte, Color couleur) in badges)
@@ -51,14 +51,16 @@ internal class Ligne : Panel, IAjustable
         int largeurBadges = badges.Sum(b => b.Width + Theme.S(6));
         int largeurTitre = Math.Min(TextRenderer.MeasureText(titre.Text, titre.Font).Width,
             Math.Max(Theme.S(40), texte - largeurBadges));
-        titre.SetBounds(marge, marge, largeurTitre, Hauteur(titre, largeurTitre));
+        titre.Location = new Point(marge, marge);
+        titre.Ajuster(largeurTitre);
         int x = titre.Right + Theme.S(6);
         foreach (Label b in badges)
         {
-            b.Location = new Point(x, titre.Top + (Hauteur(titre, int.MaxValue) - b.Height) / 2);
+            b.Location = new Point(x, titre.Top + (titre.Font.Height - b.Height) / 2);
             x += b.Width + Theme.S(6);
         }
-        description.SetBounds(marge, titre.Bottom + Theme.S(4), texte, Hauteur(description, texte));
+        description.Location = new Point(marge, titre.Bottom + Theme.S(4));
+        description.Ajuster(texte);
 
         int hauteur = Math.Max(description.Bottom + marge, tailleDroite.Height + 2 * marge);
         Size = new Size(largeur, hauteur);
@@ -68,7 +70,4 @@ internal class Ligne : Panel, IAjustable
                 tailleDroite.Width, tailleDroite.Height);
         }
     }
-
-    private static int Hauteur(Label l, int largeur) => l.Text == "" ? 0
-        : TextRenderer.MeasureText(l.Text, l.Font, new Size(largeur, 0), TextFormatFlags.WordBreak).Height;
 }
