@@ -18,6 +18,11 @@ public class FenetreTests : Propre
         Assert.NotNull(Tous<PictureBox>(barre).Single().Image);
         Assert.True(Champ<NotifyIcon>(f, "zone").Visible);
         Assert.Contains("Prêt à jouer ?", Textes(Page(f)));
+        foreach ((string bouton, string titre) in new[] { ("Optimisations", "Optimisations"), ("Mes jeux", "Mes jeux"), ("Restaurer", "Restaurer"), ("Accueil", "Prêt à jouer ?") })
+        {
+            Tous<Button>(barre).First(b => b.Text.EndsWith(bouton)).PerformClick();
+            Assert.Equal(titre, Tous<Titre>(Page(f)).First().Text);
+        }
     }
 
     [Fact]
