@@ -76,7 +76,10 @@ internal class ModeJeuEnDirect
         foreach (var p in Process.GetProcesses())
         {
             using var _ = p;
-            if (!exes.TryGetValue(p.ProcessName, out var jeu)) continue;
+            string nom;
+            try { nom = p.ProcessName; }
+            catch { continue; } // deja termine
+            if (!exes.TryGetValue(nom, out var jeu)) continue;
             // The name must match and the path must also lie inside the game's folder, so a
             // different program with the same exe name is ignored.
             try { if (!(p.MainModule?.FileName ?? "").StartsWith(jeu.Dossier, StringComparison.OrdinalIgnoreCase)) continue; }

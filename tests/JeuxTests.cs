@@ -172,6 +172,15 @@ public class JeuxTests : Propre
     }
 
     [Fact]
+    public void Mode_jeu_en_direct_passe_les_processus_qui_se_terminent_pendant_son_tour()
+    {
+        ModeJeuEnDirect mode = new();
+        using Process boucle = Process.Start("bash", "-c 'while :; do /bin/true; done'")!;
+        try { for (DateTime fin = DateTime.Now.AddSeconds(3); DateTime.Now < fin;) Appeler(mode, "Verifier"); }
+        finally { boucle.Kill(); }
+    }
+
+    [Fact]
     public void Demarrer_avec_Windows_cree_puis_supprime_la_tache()
     {
         FenetrePrincipale f = Fenetre();
