@@ -29,7 +29,15 @@ internal class Paragraphe : Label, IAjustable
         Mesurer();
     }
 
-    /// <summary>An empty text takes no height, so the result labels stay invisible until written.</summary>
-    private void Mesurer() => Height = Text == "" ? 0
-        : TextRenderer.MeasureText(Text, Font, new Size(Math.Max(1, Width), 0), TextFormatFlags.WordBreak).Height;
+    /// <summary>
+    /// An empty text takes no height, so the result labels stay invisible until written. The text is
+    /// measured on the screen, where it is drawn: under Mono, measured elsewhere, a line with a glyph
+    /// from another font comes out too short, and a label too short for its line draws nothing.
+    /// </summary>
+    private void Mesurer()
+    {
+        using Graphics ecran = Graphics.FromHwnd(IntPtr.Zero);
+        Height = Text == "" ? 0
+            : TextRenderer.MeasureText(ecran, Text, Font, new Size(Math.Max(1, Width), 0), TextFormatFlags.WordBreak).Height;
+    }
 }

@@ -136,6 +136,16 @@ public abstract class Propre : IDisposable
     /// <summary>Every text on a page, in order, to look for what it shows.</summary>
     protected static string Textes(Control c) => string.Join("\n", Tous<Control>(c).Select(e => e.Text));
 
+    /// <summary>Whether the control, painted now, shows anything on the screen but its background.</summary>
+    protected static bool Dessine(Control c)
+    {
+        c.Refresh();
+        Rectangle r = c.RectangleToScreen(c.ClientRectangle);
+        using Bitmap b = new(r.Width, r.Height);
+        using (Graphics g = Graphics.FromImage(b)) g.CopyFromScreen(r.Location, Point.Empty, r.Size);
+        return Enumerable.Range(0, b.Width * b.Height).Any(i => b.GetPixel(i % b.Width, i / b.Width) != b.GetPixel(0, 0));
+    }
+
     /// <summary>The card row whose texts hold this one.</summary>
     internal static Ligne Ligne(Control page, string texte) => Tous<Ligne>(page).First(l => Textes(l).Contains(texte));
 

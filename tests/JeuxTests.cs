@@ -153,6 +153,7 @@ public class JeuxTests : Propre
             Assert.Equal(ProcessPriorityClass.High, Process.GetProcessById(jeu.Id).PriorityClass);
             Assert.Equal(ProcessPriorityClass.BelowNormal, Process.GetProcessById(lances[0].Id).PriorityClass);
             Assert.Contains("Partie est en cours", Champ<Label>(f, "lblModeJeu").Text);
+            Assert.True(Dessine(Champ<Label>(f, "lblModeJeu")));
 
             jeu.Kill();
             jeu.WaitForExit();
