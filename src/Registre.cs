@@ -80,7 +80,9 @@ internal static class Registre
         var actuel = Lire(v.Ruche, v.Cle, v.Nom);
         if (v.Valeur is null) return actuel is null;
         // Values are compared as text, ignoring case, so DWord 1 equals the string "1". Arrays
-        // compare by type name only.
+        // compare item by item.
+        if (actuel is byte[] octets && v.Valeur is byte[] voulus) return octets.SequenceEqual(voulus);
+        if (actuel is string[] liste && v.Valeur is string[] voulue) return liste.SequenceEqual(voulue, StringComparer.OrdinalIgnoreCase);
         return actuel is not null && string.Equals(actuel.ToString(), v.Valeur.ToString(), StringComparison.OrdinalIgnoreCase);
     }
 
