@@ -383,7 +383,11 @@ public class FenetrePrincipale : Form
 
         // Only recommended (non-advanced) optimisations decide whether the big button still has
         // work to do. Advanced ones count in the score above but are never applied by the button.
-        bool reste = moteur.Optimisations.Any(o => !o.Avancee && !o.EstActive(moteur));
+        bool reste = moteur.Optimisations.Any(o =>
+        {
+            try { return !o.Avancee && !o.EstActive(moteur); }
+            catch { return true; }
+        });
         grosBouton.Sous = reste ? "tout optimiser" : "déjà optimisé ✓";
         grosBouton.Invalidate();
     }
@@ -409,7 +413,11 @@ public class FenetrePrincipale : Form
     {
         // The list is computed once before any await. Optimisations that become active meanwhile
         // are still applied again.
-        List<Optimisation> aFaire = moteur.Optimisations.Where(o => !o.Avancee && !o.EstActive(moteur)).ToList();
+        List<Optimisation> aFaire = moteur.Optimisations.Where(o =>
+        {
+            try { return !o.Avancee && !o.EstActive(moteur); }
+            catch { return true; }
+        }).ToList();
         if (aFaire.Count == 0)
         {
             MessageBox.Show(this, "Toutes les optimisations recommandées sont déjà actives.",
@@ -707,7 +715,8 @@ public class FenetrePrincipale : Form
                 // Boosté sur l'ANCIEN exe : on le retire proprement d'abord.
                 if (j.Exe != null && moteur.ASauvegarde(Moteur.IdJeu(j.Exe)))
                 {
-                    moteur.RestaurerParId(Moteur.IdJeu(j.Exe));
+                    try { moteur.RestaurerParId(Moteur.IdJeu(j.Exe)); }
+                    catch (Exception ex) { Erreur("Impossible de retirer le boost de l'ancien exe.", ex); return; }
                 }
                 // The choice is stored under the game's key, so the next detection uses this exe
                 // instead of the one it found.
@@ -756,7 +765,8 @@ public class FenetrePrincipale : Form
         // not left behind.
         if (j.Exe != null && moteur.ASauvegarde(Moteur.IdJeu(j.Exe)))
         {
-            moteur.RestaurerParId(Moteur.IdJeu(j.Exe));
+            try { moteur.RestaurerParId(Moteur.IdJeu(j.Exe)); }
+            catch (Exception ex) { Erreur("Impossible de retirer le boost de ce jeu.", ex); return; }
         }
         // Paths are matched without regard to case, and every entry with this exe is removed,
         // duplicates included.
@@ -818,14 +828,17 @@ public class FenetrePrincipale : Form
             Cursor = Cursors.WaitCursor;
             // The list is read again at click time, and one failed restore does not stop the
             // others.
+            int echecs = 0;
             foreach (string id in moteur.Sauvegardes())
             {
                 try { moteur.RestaurerParId(id); }
-                catch { }
+                catch { echecs++; }
             }
             Cursor = Cursors.Default;
-            MessageBox.Show(this, "Tout est revenu comme avant. Redémarre ton PC pour que tout soit pris en compte.",
-                NomProgramme, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, echecs == 0
+                ? "Tout est revenu comme avant. Redémarre ton PC pour que tout soit pris en compte."
+                : $"{echecs} changement(s) n'ont pas pu être annulé(s) : ils restent dans la liste. Redémarre ton PC pour que le reste soit pris en compte.",
+                NomProgramme, MessageBoxButtons.OK, echecs == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             Afficher("restaurer");
         };
         Bouton point = new Bouton("Créer un point de restauration");

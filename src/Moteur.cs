@@ -66,9 +66,12 @@ public class Moteur
         // Special optimisations go through Restaurer; this path handles the registry case and ids
         // with no matching catalogue entry, such as game boosts.
         if (o?.RestaurerSpecial != null) { Restaurer(o); return; }
+        Exception? erreur = null;
         if (Donnees.Registre.TryGetValue(id, out var sauv))
-            foreach (var v in sauv)
-                try { Registre.Restaurer(v); } catch { }
+            foreach (var v in sauv.ToList())
+                try { Registre.Restaurer(v); sauv.Remove(v); } catch (Exception ex) { erreur = ex; }
+        // A value that could not be restored stays in the backup, so the restore can be tried again.
+        if (erreur != null) { Donnees.Enregistrer(); throw erreur; }
         Donnees.Registre.Remove(id);
         Donnees.Titres.Remove(id);
         Donnees.Enregistrer();

@@ -43,7 +43,24 @@ public class MoteurTests : Propre
             Registre.Restaurer(s);
             Assert.Equal(valeur, Registre.Lire("HKLM", @"SOFTWARE\Essai", type.ToString()));
             Assert.Equal(type, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Essai")!.GetValueKind(type.ToString()));
+            Assert.True(Registre.Egal(v));
         }
+        // An array that differs in content is not applied yet.
+        Assert.False(Registre.Egal(new("HKLM", @"SOFTWARE\Essai", "Binary", RegistryValueKind.Binary, new byte[] { 0, 1, 2 })));
+        Assert.False(Registre.Egal(new("HKLM", @"SOFTWARE\Essai", "MultiString", RegistryValueKind.MultiString, new[] { "a", "c" })));
+    }
+
+    [Fact]
+    public void Une_valeur_qui_ne_revient_pas_reste_sauvegardee()
+    {
+        Registre.Ecrire(new ValeurReg("HKCU", GameBar, "A", RegistryValueKind.DWord, 1));
+        Moteur m = new();
+        // The second value cannot be written back: its text is no number.
+        m.Donnees.Registre["x"] = [new ValeurSauvee { Ruche = "HKCU", Cle = GameBar, Nom = "A" },
+            new ValeurSauvee { Existe = true, Ruche = "HKCU", Cle = GameBar, Nom = "B", Type = "DWord", Texte = "un" }];
+        Assert.Throws<FormatException>(() => m.RestaurerParId("x"));
+        Assert.Null(Registre.Lire("HKCU", GameBar, "A"));
+        Assert.Equal("B", Assert.Single(new Moteur().Donnees.Registre["x"]).Nom);
     }
 
     [Fact]
