@@ -39,11 +39,12 @@ internal static class Program
         var ecoute = new Thread(() =>
         {
             // Montrer must run on the UI thread, hence BeginInvoke; once the window is disposed,
-            // the call throws and the loop ends.
+            // the call throws and the loop ends. Before its handle exists, the call throws too and
+            // that signal is dropped.
             while (signal.WaitOne())
             {
                 try { fenetre.BeginInvoke(new Action(fenetre.Montrer)); }
-                catch { break; }   // fenêtre fermée
+                catch { if (fenetre.IsDisposed) break; }   // fenêtre fermée
             }
         }) { IsBackground = true };
         ecoute.Start();
