@@ -83,7 +83,7 @@ public class FenetrePrincipale : Form
 
         direct.Tick += (_, _) => MajDirect();
 
-        Outils.Processeur100();
+        Outils.OccupationProcesseur();
 
         ChargerJeux();
         if (moteur.Donnees.ModeJeu)
@@ -400,7 +400,7 @@ public class FenetrePrincipale : Form
         {
             return;
         }
-        int cpu = Outils.Processeur100();
+        int cpu = Outils.OccupationProcesseur();
         (double, int) memoire = Outils.Memoire();
 
         lblCpu.Text = $"Processeur utilisé : {cpu} %";

@@ -72,7 +72,7 @@ internal static class Outils
     private static long ancienRepos, ancienTotal;
 
     /// <summary>Taux d'occupation du processeur en %.</summary>
-    public static int Processeur100()
+    public static int OccupationProcesseur()
     {
         // Kernel time already includes idle time, so busy time is kernel plus user minus idle.
         GetSystemTimes(out long repos, out long noyau, out long utilisateur);

@@ -41,9 +41,9 @@ public class OutilsTests : Propre
         (double go, int pourcent) = Outils.Memoire();
         Assert.True(go > 0);
         Assert.InRange(pourcent, 0, 100);
-        Outils.Processeur100();
+        Outils.OccupationProcesseur();
         Thread.Sleep(200);
-        Assert.InRange(Outils.Processeur100(), 0, 100);
+        Assert.InRange(Outils.OccupationProcesseur(), 0, 100);
         Assert.Matches(@"^Mémoire utilisée : \d+ % → \d+ %\.$", Outils.LibererMemoire());
     }
 }
