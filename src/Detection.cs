@@ -55,8 +55,8 @@ internal static class Detection
                 // Manifests with no name or install folder are skipped, as are Steam runtimes and
                 // tools, which are not games.
                 if (nom == "" || dossier == "" || Regex.IsMatch(nom, "Redistributable|Steam Linux Runtime|Proton|Steamworks|SteamVR", RegexOptions.IgnoreCase)) continue;
-                var chemin2 = Path.Combine(apps, "common", dossier);
-                yield return new Jeu { Nom = nom, Source = "Steam", Dossier = chemin2, Exe = DevinerExe(chemin2) };
+                var dossierJeu = Path.Combine(apps, "common", dossier);
+                yield return new Jeu { Nom = nom, Source = "Steam", Dossier = dossierJeu, Exe = DevinerExe(dossierJeu) };
             }
         }
     }

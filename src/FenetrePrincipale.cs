@@ -651,7 +651,7 @@ public class FenetrePrincipale : Form
                 Margin = new Padding(0),
             };
             Bouton choisirExe = new Bouton("Choisir l'exe…") { Margin = new Padding(0, Theme.S(1), Theme.S(14), 0) };
-            Label libLabelBoost = new Label
+            Label lblBoost = new Label
             {
                 Text = "Boost",
                 ForeColor = Theme.TexteDoux,
@@ -661,7 +661,7 @@ public class FenetrePrincipale : Form
             // Without a known exe there is nothing to boost, so the switch stays disabled and its
             // state is never read.
             Interrupteur inter = new Interrupteur { Enabled = j.Exe != null, Margin = new Padding(0, Theme.S(3), 0, 0) };
-            commandes.Controls.AddRange(new Control[] { choisirExe, libLabelBoost, inter });
+            commandes.Controls.AddRange(new Control[] { choisirExe, lblBoost, inter });
 
             if (j.Exe != null)
             {
