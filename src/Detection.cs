@@ -30,8 +30,7 @@ internal static class Detection
 
     private static IEnumerable<Jeu> Steam()
     {
-        var cu = "Software\\Valve\\Steam";
-        var chemin = Registry.CurrentUser.OpenSubKey(cu)?.GetValue("SteamPath") as string;
+        var chemin = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam")?.GetValue("SteamPath") as string;
         if (string.IsNullOrEmpty(chemin)) yield break;
         // Steam stores its path with forward slashes; they are normalised so the later Distinct
         // and StartsWith comparisons match.

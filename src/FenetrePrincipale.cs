@@ -401,12 +401,12 @@ public class FenetrePrincipale : Form
             return;
         }
         int cpu = Outils.OccupationProcesseur();
-        (double, int) memoire = Outils.Memoire();
+        (double Go, int Pourcent) memoire = Outils.Memoire();
 
         lblCpu.Text = $"Processeur utilisé : {cpu} %";
         jaugeCpu.Valeur = cpu;
-        lblRam.Text = $"Mémoire utilisée : {memoire.Item2} %";
-        jaugeRam.Valeur = memoire.Item2;
+        lblRam.Text = $"Mémoire utilisée : {memoire.Pourcent} %";
+        jaugeRam.Valeur = memoire.Pourcent;
     }
 
     private async void ToutOptimiser()

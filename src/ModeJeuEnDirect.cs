@@ -64,7 +64,7 @@ internal class ModeJeuEnDirect
     {
         // While a game is tracked, the only check is whether that same PID is still alive; other
         // games are not detected until it ends.
-        if (JeuEnCours is { } enCours)
+        if (JeuEnCours != null)
         {
             bool toujours;
             try { using var p = Process.GetProcessById(pidJeu); toujours = !p.HasExited; }

@@ -97,9 +97,8 @@ internal static class Registre
             var actuel = k?.GetValue(v.Nom, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             // An absent key or value leaves Existe false, and restoring then deletes the value.
             if (k is null || actuel is null) return s;
-            var kind = k.GetValueKind(v.Nom);
+            s.Type = k.GetValueKind(v.Nom).ToString();
             s.Existe = true;
-            s.Type = kind.ToString();
             s.Texte = actuel switch
             {
                 byte[] bytes => Convert.ToBase64String(bytes),
