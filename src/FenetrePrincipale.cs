@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
@@ -742,10 +743,10 @@ public class FenetrePrincipale : Form
         }
         // The file name is used as the game name when the exe has no product name or its version
         // data cannot be read.
-        string nom = System.IO.Path.GetFileNameWithoutExtension(d.FileName);
+        string nom = Path.GetFileNameWithoutExtension(d.FileName);
         try
         {
-            string? produit = System.Diagnostics.FileVersionInfo.GetVersionInfo(d.FileName).ProductName;
+            string? produit = FileVersionInfo.GetVersionInfo(d.FileName).ProductName;
             if (!string.IsNullOrEmpty(produit))
             {
                 nom = produit;
@@ -861,7 +862,7 @@ public class FenetrePrincipale : Form
         Bouton panneau = new Bouton("Ouvrir la restauration de Windows");
         panneau.Click += (_, _) =>
         {
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rstrui.exe") { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo("rstrui.exe") { UseShellExecute = true }); }
             catch { }
         };
 

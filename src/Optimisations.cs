@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace BoostFacile;
 
 /// <summary>Catégorie d'optimisations dans l'interface.</summary>

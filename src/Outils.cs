@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 
@@ -34,8 +33,8 @@ internal static class Outils
         // several times under the same name.
         var noms = Registre.SousCles("HKLM", @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}")
             .Select(s => Registre.Lire("HKLM", @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}\" + s, "DriverDesc") as string)
-            .Where(n => !string.IsNullOrEmpty(n) && !n.Contains("Microsoft", System.StringComparison.OrdinalIgnoreCase)
-                        && !n.Contains("Virtual", System.StringComparison.OrdinalIgnoreCase))
+            .Where(n => !string.IsNullOrEmpty(n) && !n.Contains("Microsoft", StringComparison.OrdinalIgnoreCase)
+                        && !n.Contains("Virtual", StringComparison.OrdinalIgnoreCase))
             .Distinct().ToList();
         return noms.Count > 0 ? string.Join(" + ", noms) : "Inconnue";
     }
