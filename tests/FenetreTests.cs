@@ -44,13 +44,18 @@ public class FenetreTests : Propre
         Thread premier = new(() => Appeler(typeof(Program), "Main", new object[] { new[] { "/cache" } }));
         premier.SetApartmentState(ApartmentState.STA);
         premier.Start();
-        // Mono lists a window in OpenForms only once shown; its table of window handles has them all.
+        // Mono lists a window in OpenForms only once shown; its table of window handles has them all,
+        // and the thread that makes the windows locks that table while it adds one.
         Hashtable fenetres = (Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd")!
             .GetField("windows", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         FenetrePrincipale? f = null;
-        Pomper(() => (f = fenetres.Values.Cast<object>().ToList()
-            .Select(h => Control.FromHandle((IntPtr)h.GetType().GetProperty("Handle")!.GetValue(h)!))
-            .OfType<FenetrePrincipale>().FirstOrDefault()) != null);
+        Pomper(() =>
+        {
+            lock (fenetres) f = fenetres.Values.Cast<object>()
+                .Select(h => Control.FromHandle((IntPtr)h.GetType().GetProperty("Handle")!.GetValue(h)!))
+                .OfType<FenetrePrincipale>().FirstOrDefault();
+            return f != null;
+        });
         Assert.False(f!.Visible);
 
         Appeler(typeof(Program), "Main", new object[] { Array.Empty<string>() });
