@@ -141,12 +141,19 @@ public class JeuxTests : Propre
         Cliquer(Tous<Interrupteur>(Ligne(Afficher(f, "jeux"), "Mode Jeu en direct")).Single());
         Assert.True(Donnees.Charger().ModeJeu);
 
-        List<Process> lances = new[] { fond, ailleurs }.Select(p => Process.Start(p, "60")!).ToList();
+        // Mono's Process.Start can return before the child has become the program it starts.
+        Process Lancer(string chemin)
+        {
+            Process p = Process.Start(chemin, "60")!;
+            Pomper(() => Process.GetProcessById(p.Id).ProcessName == Path.GetFileNameWithoutExtension(chemin));
+            return p;
+        }
+        List<Process> lances = new[] { fond, ailleurs }.Select(Lancer).ToList();
         try
         {
             Appeler(mode, "Verifier");
             Assert.Null(mode.JeuEnCours);
-            Process jeu = Process.Start(exe, "60")!;
+            Process jeu = Lancer(exe);
             lances.Add(jeu);
             Appeler(mode, "Verifier");
             Assert.Equal("Partie", mode.JeuEnCours?.Nom);
